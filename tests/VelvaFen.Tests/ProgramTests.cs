@@ -30,12 +30,21 @@ namespace VelvaFen.Tests
       }
     }
 
-    private static Process StartHub()
+    private static string RunWithHub(string site)
     {
-      Process hub = Start("RatesHub.dll");
-      // The stand-in prints its first line once it listens.
-      hub.StandardOutput.ReadLine();
-      return hub;
+      using (Process hub = Start("RatesHub.dll"))
+      {
+        // The stand-in prints its first line once it listens.
+        hub.StandardOutput.ReadLine();
+        try
+        {
+          return Run("path=" + site);
+        }
+        finally
+        {
+          hub.Kill();
+        }
+      }
     }
 
     private static string MakeSite()
@@ -78,12 +87,7 @@ namespace VelvaFen.Tests
       File.SetLastWriteTime(Path.Combine(sync, "bookings-old.json"), DateTime.Now.AddDays(1));
       File.SetLastWriteTime(Path.Combine(sync, "bookings-new.json"), DateTime.Now.AddDays(2));
 
-      string output;
-      using (Process hub = StartHub())
-      {
-        output = Run("path=" + site);
-        hub.Kill();
-      }
+      string output = RunWithHub(site);
 
       Assert.Contains("{\"endpoint\":\"/property\",\"isSetup\":true,\"items\":1,\"gzip\":false}", output);
       Assert.Contains("{\"endpoint\":\"/rate\",\"isSetup\":true,\"items\":2,\"gzip\":false}", output);
@@ -109,12 +113,7 @@ namespace VelvaFen.Tests
         "{\"siteId\":true,\"ratePlans\":true,\"roomTypesOnline\":false,\"availabilitySetup\":false,\"calendarSetup\":false}");
       File.WriteAllText(Path.Combine(site, "cm-setup", "satin-room-types-online.json"), "[{");
 
-      string output;
-      using (Process hub = StartHub())
-      {
-        output = Run("path=" + site);
-        hub.Kill();
-      }
+      string output = RunWithHub(site);
 
       Assert.DoesNotContain("/property", output);
       Assert.DoesNotContain("\"/rate\"", output);
