@@ -43,6 +43,7 @@ namespace VelvaFen.Tests
         finally
         {
           hub.Kill();
+          hub.WaitForExit();
         }
       }
     }
