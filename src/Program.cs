@@ -173,9 +173,9 @@ namespace VelvaFen
                 
                 // The meta file is re-read here instead of reusing the caller's copy, so flags set
                 // by earlier steps in this run are kept.
-                JObject availabilityJson = JObject.Parse(File.ReadAllText(Path.Combine(SatinPath, SetupFolder, "satin-site-meta.json")));
-                availabilityJson[propertyName] = true;
-                File.WriteAllText(Path.Combine(SatinPath, SetupFolder, "satin-site-meta.json"), availabilityJson.ToString());
+                JObject setupJson = JObject.Parse(File.ReadAllText(Path.Combine(SatinPath, SetupFolder, "satin-site-meta.json")));
+                setupJson[propertyName] = true;
+                File.WriteAllText(Path.Combine(SatinPath, SetupFolder, "satin-site-meta.json"), setupJson.ToString());
                 Console.WriteLine(await availabilityResponse.Content.ReadAsStringAsync());
                 
             }
@@ -186,9 +186,9 @@ namespace VelvaFen
           {
             HttpResponseMessage response = await client.PostAsync(uri,content);
             response.EnsureSuccessStatusCode();
-            JObject responseJson = JObject.Parse(File.ReadAllText(Path.Combine(SatinPath, SetupFolder, "satin-site-meta.json")));
-            responseJson[propertyName] = true;
-            File.WriteAllText(Path.Combine(SatinPath, SetupFolder, "satin-site-meta.json"), responseJson.ToString());
+            JObject setupJson = JObject.Parse(File.ReadAllText(Path.Combine(SatinPath, SetupFolder, "satin-site-meta.json")));
+            setupJson[propertyName] = true;
+            File.WriteAllText(Path.Combine(SatinPath, SetupFolder, "satin-site-meta.json"), setupJson.ToString());
             Console.WriteLine(await response.Content.ReadAsStringAsync());
             
           }
