@@ -219,8 +219,7 @@ namespace VelvaFen
             File.WriteAllText(filePath, jsonStructure.ToString());
         }
 
-        var fileContent = File.ReadAllText(filePath);
-        var setupJson = JObject.Parse(fileContent);
+        var setupJson = JObject.Parse(File.ReadAllText(filePath));
 
         var propertiesToCheck = new[] {
         new { Name = "siteId", FileName = "satin-site-id.json", Endpoint = "/property" },
@@ -345,8 +344,7 @@ namespace VelvaFen
         {
           isLocal = false;
         }
-        string baseUrl = !isLocal ? "https://api.rates-hub.example" : "http://localhost:3000";
-        return baseUrl;
+        return !isLocal ? "https://api.rates-hub.example" : "http://localhost:3000";
 
     }
     private static string GetApiUrl(string pattern)
@@ -413,12 +411,10 @@ namespace VelvaFen
       // The log folder is not created here. If it is missing, writing throws. A null obj throws,
       // and types other than string or Dictionary write an empty entry.
       string filePath = Path.Combine(SatinPath, "log/sync.txt");
-      bool isString = obj.GetType() == typeof(string);
-
       string logText = "";
       Type type = obj.GetType();
 
-      if (isString)
+      if (type == typeof(string))
       {
         logText = string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, obj);
       }
